@@ -7,7 +7,7 @@ namespace OdinsReclaim
     internal static class Moves
     {
         // Is there room for everything if `freedSlots` slots are freed up first?
-        internal static bool Fits(Inventory inv, List<Output> outputs, int freedSlots)
+        internal static bool Fits(Inventory inv, List<Output> outputs, int freedSlots = 1)
         {
             int slots = inv.GetEmptySlots() + freedSlots;
             foreach (var o in outputs)
@@ -25,7 +25,7 @@ namespace OdinsReclaim
 
         // Takes the exact stack you picked, or null. Equipped items are
         // unequipped first - you can't break something you're wielding.
-        internal static ItemDrop.ItemData Take(Inventory inv, ItemDrop.ItemData item, Humanoid owner)
+        internal static ItemDrop.ItemData Take(Inventory inv, ItemDrop.ItemData item, Humanoid owner = null)
         {
             if (inv == null || item == null || !inv.ContainsItem(item)) return null;
 
