@@ -13,7 +13,8 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name = "";
+        string m_name = "";
+        public virtual string name { get => m_name; set => m_name = value; }
         public HideFlags hideFlags;
         internal bool m_destroyed;
 
@@ -157,6 +158,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>()
         {
