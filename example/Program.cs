@@ -343,8 +343,6 @@ public class Host
             case "wait":
                 for (float t = float.Parse(a[1]); t > 0f; t -= 0.25f) Frame(0.25f);
                 break;
-            case "frame":
-                break;
 
             // ---- Looking ----
             case "look":

@@ -28,6 +28,7 @@ public class JobTests
         Assert.Equal("0.5", Host.Config["1 - Rules", "Return rate"].GetSerializedValue());
         Assert.NotNull(Find(h, "OdinsReclaim_Tab"));
         Assert.True(Find(h, "OdinsReclaim_ReclaimAll").gameObject.activeInHierarchy);
+        Assert.Equal(64, Find(h, "OdinsReclaim_ReclaimAll").Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite.texture.width);
 
         Host.Unload();
         var bare = new UnityEngine.GameObject("Bare", typeof(UnityEngine.RectTransform)).AddComponent<InventoryGui>();
