@@ -101,14 +101,8 @@ namespace OdinsReclaim
             }
 
             string name = Localization.instance.Localize(item.m_shared.m_name);
-            if (item.m_shared.m_questItem)
+            if (Keeps(p, item, name))
             {
-                Plugin.Say(p, name + " can't be deleted");
-                return;
-            }
-            if (Settings.ProtectEnchanted.Value && Yields.IsEnchanted(item))
-            {
-                Plugin.Say(p, name + " is enchanted and protected (Epic Loot's Sacrifice gives its materials back)");
                 return;
             }
 
@@ -127,22 +121,9 @@ namespace OdinsReclaim
             }
             Undo.Entry undo = Undo.Record(p, inv, new List<ItemDrop.ItemData> { taken }, plan.Ok ? plan.Outputs : null, "deleted " + name);
             int dropped = 0;
-            if (plan.Ok)
+            if (plan.Ok && (dropped = GiveBack(p, inv, plan, taken, undo, name)) < 0)
             {
-                try
-                {
-                    dropped = Moves.Give(inv, plan.Outputs, taken.m_cheated, Moves.Feet(p), p);
-                }
-                catch (Exception e)
-                {
-                    // Whatever is wrong, the item itself goes back before the error is told
-                    Undo.Forget(undo);
-                    Moves.PutBack(inv, taken, Moves.Feet(p));
-                    Plugin.Log.LogError(string.Format("Deleting {0} failed half-way, the item was put back: {1}", name, e));
-                    Plugin.Say(p, "Something went wrong; " + name + " was put back", true);
-                    Refresh();
-                    return;
-                }
+                return;
             }
             if (dropped > 0)
             {
@@ -158,6 +139,42 @@ namespace OdinsReclaim
                     taken.m_quality, taken.m_stack) + (plan.Ok ? plan.OutputText() : "nothing (" + plan.Problem + ")"));
             }
             Refresh();
+        }
+
+        // Quest items and protected Epic Loot items are never deleted; the player is told
+        internal static bool Keeps(Player p, ItemDrop.ItemData item, string name)
+        {
+            if (item.m_shared.m_questItem)
+            {
+                Plugin.Say(p, name + " can't be deleted");
+                return true;
+            }
+            if (Settings.ProtectEnchanted.Value && Yields.IsEnchanted(item))
+            {
+                Plugin.Say(p, name + " is enchanted and protected (Epic Loot's Sacrifice gives its materials back)");
+                return true;
+            }
+            return false;
+        }
+
+        // The materials of a deleted item in; how many fell at the player's feet, or -1 when it
+        // failed and the item was put back
+        internal static int GiveBack(Player p, Inventory inv, Plan plan, ItemDrop.ItemData taken, Undo.Entry undo, string name)
+        {
+            try
+            {
+                return Moves.Give(inv, plan.Outputs, taken.m_cheated, Moves.Feet(p), p);
+            }
+            catch (Exception e)
+            {
+                // Whatever is wrong, the item itself goes back before the error is told
+                Undo.Forget(undo);
+                Moves.PutBack(inv, taken, Moves.Feet(p));
+                Plugin.Log.LogError(string.Format("Deleting {0} failed half-way, the item was put back: {1}", name, e));
+                Plugin.Say(p, "Something went wrong; " + name + " was put back", true);
+                Refresh();
+                return -1;
+            }
         }
 
         // --- Deleting by marking ---
@@ -431,7 +448,7 @@ namespace OdinsReclaim
         }
 
         // The game's own refresh of the crafting buttons
-        static void Refresh()
+        internal static void Refresh()
         {
             InventoryGui gui = InventoryGui.instance;
             if (gui && InventoryGui.IsVisible() && GuiAccess.Ok)

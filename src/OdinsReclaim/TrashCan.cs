@@ -151,14 +151,8 @@ namespace OdinsReclaim
                 return;
             }
             string name = Localization.instance.Localize(item.m_shared.m_name);
-            if (item.m_shared.m_questItem)
+            if (InventoryKeys.Keeps(p, item, name))
             {
-                Plugin.Say(p, name + " can't be deleted");
-                return;
-            }
-            if (Settings.ProtectEnchanted.Value && Yields.IsEnchanted(item))
-            {
-                Plugin.Say(p, name + " is enchanted and protected (Epic Loot's Sacrifice gives its materials back)");
                 return;
             }
             string message = "Delete " + name + (amount > 1 ? " x" + amount : "") + "?" +
@@ -219,22 +213,9 @@ namespace OdinsReclaim
             }
             Undo.Entry undo = Undo.Record(p, inv, new List<ItemDrop.ItemData> { taken }, give ? plan.Outputs : null, "deleted " + name);
             int dropped = 0;
-            if (give)
+            if (give && (dropped = InventoryKeys.GiveBack(p, inv, plan, taken, undo, name)) < 0)
             {
-                try
-                {
-                    dropped = Moves.Give(inv, plan.Outputs, taken.m_cheated, Moves.Feet(p), p);
-                }
-                catch (Exception e)
-                {
-                    // Whatever is wrong, the item itself goes back before the error is told
-                    Undo.Forget(undo);
-                    Moves.PutBack(inv, taken, Moves.Feet(p));
-                    Plugin.Log.LogError(string.Format("Deleting {0} failed half-way, the item was put back: {1}", name, e));
-                    Plugin.Say(p, "Something went wrong; " + name + " was put back", true);
-                    Refresh(gui);
-                    return;
-                }
+                return;
             }
             if (dropped > 0)
             {
@@ -251,16 +232,7 @@ namespace OdinsReclaim
                 Plugin.Log.LogInfo(string.Format("Trash can: {0} q{1} x{2} -> ", Yields.PrefabName(taken), taken.m_quality, taken.m_stack) +
                     (give ? plan.OutputText() : refund ? "nothing (" + plan.Problem + ")" : "nothing"));
             }
-            Refresh(gui);
-        }
-
-        // The game's own refresh of the crafting buttons
-        static void Refresh(InventoryGui gui)
-        {
-            if (InventoryGui.IsVisible() && GuiAccess.Ok)
-            {
-                GuiAccess.RefreshCrafting(gui);
-            }
+            InventoryKeys.Refresh();
         }
     }
 }
