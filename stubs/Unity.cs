@@ -217,8 +217,6 @@ namespace UnityEngine
 
         internal List<Transform> Children => m_children;
         public Transform parent { get => m_parent; set => SetParent(value); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -249,16 +247,7 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.m_parent)
-                if (t == other) return true;
-            return false;
-        }
-
         internal virtual Vector3 LocalPosition { get => m_localPosition; set => m_localPosition = value; }
-
-        public Vector3 localPosition { get => LocalPosition; set => LocalPosition = value; }
 
         /// World position: no rotation or scale, so positions just add up.
         public Vector3 position
@@ -447,7 +436,6 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
-        public static int CeilToInt(float v) => (int)Math.Ceiling(v);
     }
 
     /// The clock moves only when the host moves it.
@@ -498,7 +486,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 

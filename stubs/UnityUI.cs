@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke()
         {
             foreach (UnityAction a in m_listeners.ToArray()) a();
@@ -93,7 +92,7 @@ namespace TMPro
         public TMP_FontAsset font;
         public Material fontSharedMaterial;
         public bool enableAutoSizing;
-        public float fontSize = 18f, fontSizeMin, fontSizeMax;
+        public float fontSizeMin, fontSizeMax;
         public TextAlignmentOptions alignment;
         public bool richText = true;
     }
