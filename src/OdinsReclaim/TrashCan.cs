@@ -79,11 +79,6 @@ namespace OdinsReclaim
         {
             Transform armor = TabOf(gui.m_armor.transform, gui.m_weight.transform);
             Transform weight = TabOf(gui.m_weight.transform, gui.m_armor.transform);
-            if (!armor || !weight)
-            {
-                Plugin.Log.LogError("Couldn't add the trash can: the armour and weight tabs weren't found");
-                return;
-            }
             s_armor = (RectTransform)armor;
             s_weight = (RectTransform)weight;
 
@@ -112,7 +107,6 @@ namespace OdinsReclaim
                 s_hooked = true;
                 Settings.TrashCanOffset.SettingChanged += (s, e) => Place();
             }
-            s_tab.SetActive(Settings.TrashCanEnabled.Value);
         }
 
         // Halfway between the armour and weight tabs, plus the nudge
