@@ -21,6 +21,7 @@ public static class Program
             foreach (string line in File.ReadAllLines(file)) System.Console.Write(host.Run(line));
         string typed;
         while ((typed = System.Console.ReadLine()) != null) System.Console.Write(host.Run(typed));
+        Host.Unload();
     }
 }
 
