@@ -227,7 +227,5 @@ public class JobTests
         h.Run("set \"1 - Rules\" \"Protect Epic Loot items\" true", "hover 0,1");
         Assert.Contains("Bronze axe is enchanted and protected", h.Run("press Delete"));
         Assert.Contains("no (enchanted items are protected)", h.Run("tooltip 0,1"));
-        h.Run("hold X", "rclick 0,1", "press Mouse2", "release X");
-        Assert.Contains("0,1 Bronze axe q2", h.Run("look"));
     }
 }

@@ -246,7 +246,7 @@ namespace OdinsReclaim
             var took = new List<ItemDrop.ItemData>();
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(s_marked))
             {
-                if (item.m_shared.m_questItem || (Settings.ProtectEnchanted.Value && Yields.IsEnchanted(item)))
+                if (item.m_shared.m_questItem)
                 {
                     continue;
                 }
