@@ -75,11 +75,11 @@ namespace OdinsReclaim
                 "Share of the materials you get back when you reclaim at a crafting station (Reclaim tab and the chest button). 0.5 = half. Amounts round down. Upgraded items give back their upgrade materials too.",
                 new AcceptableValueRange<float>(0f, 1f));
             RateOverrides = Synced(cfg, "1 - Rules", "Return rate per item", "",
-                "Optional rates for items or groups: SwordIron=1, Armor=0.75. They replace the return rate for those items (every way of reclaiming). An item's own name wins over a group; otherwise the first matching group counts. Groups: All, Food, Potion, Fish, Swords, Axes, Clubs, Knives, Pickaxes, Polearms, Spears, Bows, Crossbows, Shields, Armor, Helmets, Ammunition, Utilities, Trinkets, Tools, Equipment, Trophy, Boss Trophy, Materials, Ores, Metals, Woods, Seeds, Crops, Miscellaneous, Customizations, and your custom groups.");
+                "Optional rates for items or groups: SwordIron=1, Armor=0.75. They replace the return rate for those items (every way of reclaiming). An item's own name wins over a group; otherwise the first matching group counts." + GroupNote);
             ExcludeItems = Synced(cfg, "1 - Rules", "Never reclaim these items", "",
-                "Items or groups, separated by commas (for example: Hammer, Hoe, Tools, Metals). These are never broken down. The Delete key and the trash can still delete them, without giving anything back. Groups: All, Food, Potion, Fish, Swords, Axes, Clubs, Knives, Pickaxes, Polearms, Spears, Bows, Crossbows, Shields, Armor, Helmets, Ammunition, Utilities, Trinkets, Tools, Equipment, Trophy, Boss Trophy, Materials, Ores, Metals, Woods, Seeds, Crops, Miscellaneous, Customizations, and your custom groups.");
+                "Items or groups, separated by commas (for example: Hammer, Hoe, Tools, Metals). These are never broken down. The Delete key and the trash can still delete them, without giving anything back." + GroupNote);
             AlwaysAllow = Synced(cfg, "1 - Rules", "Always allow these items", "",
-                "Items or groups that may always be reclaimed, even when the never list or a chest rule covers them (for example: never Armor, but always ArmorBronzeChest). Groups: All, Food, Potion, Fish, Swords, Axes, Clubs, Knives, Pickaxes, Polearms, Spears, Bows, Crossbows, Shields, Armor, Helmets, Ammunition, Utilities, Trinkets, Tools, Equipment, Trophy, Boss Trophy, Materials, Ores, Metals, Woods, Seeds, Crops, Miscellaneous, Customizations, and your custom groups.");
+                "Items or groups that may always be reclaimed, even when the never list or a chest rule covers them (for example: never Armor, but always ArmorBronzeChest)." + GroupNote);
             CustomGroups = Synced(cfg, "1 - Rules", "Custom groups", "",
                 "Your own groups for the lists above, separated by semicolons: Tier 2 = Bronze, PickaxeBronze, ArmorBronzeChest; Starter = Club, Torch. A group may name other groups.");
             ExcludeStations = Synced(cfg, "1 - Rules", "Never reclaim items made at", "piece_cauldron, piece_preptable, piece_MeadCauldron",
@@ -117,7 +117,7 @@ namespace OdinsReclaim
             ChestSingleOnly = Synced(cfg, "3 - Chest button", "Only non-stacking items", true,
                 "On: Reclaim all only breaks down weapons, armour, tools and other single items, and leaves stacks (bronze, nails, arrows) alone. Off: stacks too.");
             ChestRules = Synced(cfg, "3 - Chest button", "Chest rules", "",
-                "Items or groups Reclaim all leaves alone in certain chests, by chest prefab name, separated by semicolons: piece_chest_private: All; piece_chest_wood: Swords, Bows. 'Always allow these items' still wins. Groups: All, Food, Potion, Fish, Swords, Axes, Clubs, Knives, Pickaxes, Polearms, Spears, Bows, Crossbows, Shields, Armor, Helmets, Ammunition, Utilities, Trinkets, Tools, Equipment, Trophy, Boss Trophy, Materials, Ores, Metals, Woods, Seeds, Crops, Miscellaneous, Customizations, and your custom groups.");
+                "Items or groups Reclaim all leaves alone in certain chests, by chest prefab name, separated by semicolons: piece_chest_private: All; piece_chest_wood: Swords, Bows. 'Always allow these items' still wins." + GroupNote);
             ChestButtonPos = Local(cfg, "3 - Chest button", "Button position", Vector2.zero,
                 "Where the recycle button sits (drag it in game to move it; this remembers where you left it). 0, 0 = next to Stack all.");
 
