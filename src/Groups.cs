@@ -67,7 +67,7 @@ internal static class Groups
     {
         var shared = item.m_shared;
         var type = shared.m_itemType;
-        bool isMelee = type is ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
+        bool isWeapon = type is ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
         bool isFood = shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f;
         string prefab = Yields.PrefabName(item) ?? "";
         switch (group.Replace(" ", "").ToLowerInvariant())
@@ -76,15 +76,15 @@ internal static class Groups
             case "food": return type == ItemDrop.ItemData.ItemType.Consumable && isFood;
             case "potion" or "potions": return type == ItemDrop.ItemData.ItemType.Consumable && !isFood;
             case "fish": return type == ItemDrop.ItemData.ItemType.Fish;
-            case "swords": return isMelee && shared.m_skillType == Skills.SkillType.Swords;
-            case "axes": return isMelee && shared.m_skillType == Skills.SkillType.Axes;
-            case "clubs": return isMelee && shared.m_skillType == Skills.SkillType.Clubs;
-            case "knives": return isMelee && shared.m_skillType == Skills.SkillType.Knives;
-            case "pickaxes": return shared.m_skillType == Skills.SkillType.Pickaxes && (isMelee || type == ItemDrop.ItemData.ItemType.Tool);
-            case "polearms": return isMelee && shared.m_skillType == Skills.SkillType.Polearms;
-            case "spears": return isMelee && shared.m_skillType == Skills.SkillType.Spears;
-            case "bows": return isMelee && shared.m_skillType == Skills.SkillType.Bows;
-            case "crossbows": return isMelee && shared.m_skillType == Skills.SkillType.Crossbows;
+            case "swords": return isWeapon && shared.m_skillType == Skills.SkillType.Swords;
+            case "axes": return isWeapon && shared.m_skillType == Skills.SkillType.Axes;
+            case "clubs": return isWeapon && shared.m_skillType == Skills.SkillType.Clubs;
+            case "knives": return isWeapon && shared.m_skillType == Skills.SkillType.Knives;
+            case "pickaxes": return shared.m_skillType == Skills.SkillType.Pickaxes && (isWeapon || type == ItemDrop.ItemData.ItemType.Tool);
+            case "polearms": return isWeapon && shared.m_skillType == Skills.SkillType.Polearms;
+            case "spears": return isWeapon && shared.m_skillType == Skills.SkillType.Spears;
+            case "bows": return isWeapon && shared.m_skillType == Skills.SkillType.Bows;
+            case "crossbows": return isWeapon && shared.m_skillType == Skills.SkillType.Crossbows;
             case "shields": return type == ItemDrop.ItemData.ItemType.Shield;
             case "armour" or "armor": return type is ItemDrop.ItemData.ItemType.Chest or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Hands;
             case "helmets": return type == ItemDrop.ItemData.ItemType.Helmet;
@@ -144,8 +144,8 @@ internal static class Groups
                     }
                 }
             }
-            var hoe = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Cultivator")?.GetComponent<ItemDrop>() : null;
-            PieceTable plantable = hoe ? hoe.m_itemData.m_shared.m_buildPieces : null;
+            var cultivator = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Cultivator")?.GetComponent<ItemDrop>() : null;
+            PieceTable plantable = cultivator ? cultivator.m_itemData.m_shared.m_buildPieces : null;
             if (plantable != null)
                 foreach (var pieceObj in plantable.m_pieces)
                 {
