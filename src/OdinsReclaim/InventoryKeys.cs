@@ -130,9 +130,9 @@ namespace OdinsReclaim
                 Undo.Forget(undo); // whatever fell at the player's feet there is no way back from
             }
 
-            string timeTook = plan.Ok ? "Deleted " + name + ", got back " + plan.OutputText()
+            string said = plan.Ok ? "Deleted " + name + ", got back " + plan.OutputText()
                                       : "Deleted " + name + " (nothing back: " + plan.Problem + ")";
-            Plugin.Say(p, timeTook + (dropped > 0 ? " (some fell at your feet)" : Plugin.UndoHint()), true);
+            Plugin.Say(p, said + (dropped > 0 ? " (some fell at your feet)" : Plugin.UndoHint()), true);
             if (Settings.LogActions.Value)
             {
                 Plugin.Log.LogInfo(string.Format("Delete key: {0} q{1} x{2} -> ", Yields.PrefabName(taken),
