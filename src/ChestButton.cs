@@ -107,7 +107,7 @@ internal static class ChestButton
         s_armedFor = null;
     }
 
-    /// The chest's prefab name, for the omit custom group.
+    /// The chest's prefab name, for the chest rules.
     private static string ChestPrefab(Container chest) =>
         chest ? Utils.GetPrefabName(chest.gameObject) : null;
 
