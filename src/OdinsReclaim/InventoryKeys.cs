@@ -131,7 +131,7 @@ namespace OdinsReclaim
             }
 
             string said = plan.Ok ? "Deleted " + name + ", got back " + plan.OutputText()
-                                      : "Deleted " + name + " (nothing back: " + plan.Problem + ")";
+                                  : "Deleted " + name + " (nothing back: " + plan.Problem + ")";
             Plugin.Say(p, said + (dropped > 0 ? " (some fell at your feet)" : Plugin.UndoHint()), true);
             if (Settings.LogActions.Value)
             {
